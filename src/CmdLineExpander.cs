@@ -97,8 +97,8 @@ namespace SmartSystemXmlTool
                         else
                         {
                             OutCmdLine += node.InnerText; // otherwise place it on output
-                            ExpanderMode = false;  //turn off expander mode
                         }
+                        ExpanderMode = false;  //turn off expander mode
                     }
                 }
                 else

@@ -9,6 +9,23 @@ namespace SmartSystemXmlTool
         private const uint CLSCTX_REMOTE_SERVER = 0x10;
         private static readonly Guid IID_IUnknown = new Guid("00000000-0000-0000-C000-000000000046");
 
+        [StructLayout(LayoutKind.Sequential)]
+        private struct COSERVERINFO
+        {
+            public uint dwReserved1;
+            [MarshalAs(UnmanagedType.LPWStr)] public string pwszName;
+            public IntPtr pAuthInfo;
+            public uint dwReserved2;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MULTI_QI
+        {
+            public IntPtr pIID;
+            [MarshalAs(UnmanagedType.Interface)] public object pItf;
+            public int hr;
+        }
+
         [DllImport("ole32.dll", PreserveSig = false)]
         private static extern void CoCreateInstanceEx(
         [MarshalAs(UnmanagedType.LPStruct)] Guid rclsid,

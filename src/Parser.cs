@@ -99,13 +99,10 @@ namespace SmartSystemXmlTool
         {
         }
 
-        /// <summary>
-        /// sourceXml is left null here, so the methods that read it need LoadXML, LoadFile or
-        /// UpdateWith to run first.
-        /// </summary>
         public Parser(XmlDocument inDoc)
         {
             doc = inDoc;
+            sourceXml = GetXmlString();
         }
 
         public void LoadFile(string file)
