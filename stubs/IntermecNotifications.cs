@@ -15,7 +15,7 @@ namespace IntermecNotifications
         public void LogEventToSmartSystemLogger(int severity, int messageNumber, string functionName, int lineNumber, int systemReturnCode, string[] optArgArray, string[] indArray)
         {
             Console.WriteLine("Log severity " + severity + " message " + messageNumber + " in " + functionName + " line " + lineNumber +
-                              ": " + String.Join(" | ", optArgArray ?? new string[0]));
+                              ": " + String.Join(" | ", optArgArray));
         }
     }
 }
