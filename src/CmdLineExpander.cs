@@ -106,6 +106,9 @@ namespace SmartSystemXmlTool
                     Exprstr += InCmdLine[i];// we are somewhere in between
                 }
             }
+            // A '%' that is never closed is a stray '%', so it and the text after it are kept.
+            if (ExpanderMode)
+                OutCmdLine += '%' + Exprstr.Substring(StartString.Length);
             return CurStatus;
         }
     }

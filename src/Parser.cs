@@ -236,8 +236,8 @@ namespace SmartSystemXmlTool
         }
 
         /// <summary>
-        /// The iri overloads use the same mapping as rtwStateStringFor, where "1" means Connected.
-        /// The stylesheet's IRI template maps "1" to Off instead.
+        /// The iri overloads use the same mapping as rtwStateStringFor, except that "1" means Off,
+        /// as in the stylesheet's IRI template.
         /// </summary>
         public string iriStateStringFor(int number)
         {
@@ -246,6 +246,8 @@ namespace SmartSystemXmlTool
 
         public string iriStateStringFor(string number)
         {
+            if (number == "1")
+                return "Off";
             return rtwStateStringFor(number);
         }
 
@@ -342,7 +344,7 @@ namespace SmartSystemXmlTool
 
             done = false;
             // Read() runs before done is checked, so one more node is consumed after the SS_Client
-            // end tag. The reader is not reused after that.
+            // subsystem's end tag. The reader is not reused after that.
             while (reader.Read() && !done)
             {
                 // Empty elements are skipped entirely. They have no end tag, so pushing them would
@@ -370,6 +372,7 @@ namespace SmartSystemXmlTool
                             attnames.Add(reader.Name);
                             attvals.Add(reader.Value);
                         }
+                        reader.MoveToElement();
                         // Construct an XML path to this tag based on it's name and Instance attributes
                         string sPath = String.Empty;
                         if (sName != String.Empty)
@@ -502,11 +505,12 @@ namespace SmartSystemXmlTool
                                 findXml = findXml.Substring(0, idx);
                                 // Cutting the last step of "/descendant::X" leaves an empty
                                 // string, which is not a valid query. In that case the search
-                                // restarts from the SS_Client subsystem, so the loop ends as soon
-                                // as that subsystem exists.
+                                // ends at the SS_Client subsystem; if the document has none, the
+                                // element is not added.
                                 if (findXml.Length < 2)
                                 {
                                     findXml = "/descendant::Subsystem[@Name='SS_Client']"; // Point this to the SS_Client subsystem to start.
+                                    found = true;
                                 }
                                 // Find the horizontal level that matches
                                 t_node = doc.SelectSingleNode(findXml);
@@ -538,13 +542,14 @@ namespace SmartSystemXmlTool
                         #region Found empty node, add it to target stack                    
                         // Need to complete the XPath to this node in the Target Tag Stack in case an element needs added to it later.
                         targetTagStack.Add(reader.Name.ToString());
+                        localTagStack.Add(reader.Name.ToString());
                         #endregion
                     }
                 }
                 else if (reader.NodeType == System.Xml.XmlNodeType.EndElement)
                 {
                     // Track our position as we back out of a given tag set
-                    if (reader.Name == "SS_Client")
+                    if (reader.Name == "Subsystem")
                     {
                         done = true;
                     }
@@ -809,6 +814,10 @@ namespace SmartSystemXmlTool
                     {
                         Console.WriteLine("Couldn't find node in raw xml\n FlatName=" + qtemp.ToString() + "\n");
                     }
+                    // An empty element has no end tag, so its level is popped here.
+                    reader.MoveToElement();
+                    if (reader.IsEmptyElement)
+                        targetTagStack.RemoveAt(targetTagStack.Count - 1);
                 #endregion
                 }
                 else if (reader.NodeType == System.Xml.XmlNodeType.EndElement)
@@ -899,11 +908,18 @@ namespace SmartSystemXmlTool
                         xmlw.WriteStartElement(reader.Name);
 #endregion
                     }
+                    // An empty element has no end tag, so it is closed here as its end tag would.
+                    reader.MoveToElement();
+                    if (reader.IsEmptyElement)
+                    {
+                        localTagStack.RemoveAt(localTagStack.Count - 1);
+                        xmlw.WriteEndElement();
+                    }
                 }
                 else if (reader.NodeType == System.Xml.XmlNodeType.EndElement)
                 {
                     // Track our position as we back out of a given tag set
-                    if (reader.Name == "SS_Client")
+                    if (reader.Name == "Subsystem")
                     {
                         done = true;
                     }
@@ -911,8 +927,8 @@ namespace SmartSystemXmlTool
                     {
                         localTagStack.RemoveAt(localTagStack.Count - 1);
                     }
-                    // The SS_Client end tag closes the wrapper opened above. DeviceInfo is closed
-                    // when the writer is closed.
+                    // The subsystem's end tag closes the SS_Client wrapper opened above. DeviceInfo
+                    // is closed when the writer is closed.
                     xmlw.WriteEndElement();
                 }
                 else if (reader.Value != "")
@@ -1241,7 +1257,9 @@ namespace SmartSystemXmlTool
                     }
                 }
             }
-            // A placeholder still open at the end of the line is dropped from the output.
+            // A placeholder still open at the end of the line is a stray '%', so it is kept as text.
+            if (inVariable)
+                OutCmdLine = OutCmdLine + '%' + XPath.Substring(BasePath.Length);
             return retVal;
         }
         #endregion

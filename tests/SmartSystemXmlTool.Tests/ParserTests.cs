@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading.Tasks;
 using System.Xml;
 using SmartSystemXmlTool;
 using Xunit;
@@ -10,7 +11,7 @@ namespace SmartSystemXmlTool.Tests
         const string Doc =
             "<DevInfo><Subsystem Name=\"SS_Client\">" +
             "<Group Name=\"Subsystems\" Instance=\"Installed\"><Field Name=\"Scanner\">B</Field><Field Name=\"Radio\">A</Field></Group>" +
-            "<Group Name=\"Identity\"><Field Name=\"IqQueueName\">Q1</Field><Field Name=\"IqCoreName\">C1</Field><Field Name=\"Port\" Units=\"udp\">9</Field><Field Name=\"Serial Number\">S7</Field></Group>" +
+            "<Group Name=\"Identity\"><Field Name=\"Spare\" /><Field Name=\"IqQueueName\">Q1</Field><Field Name=\"IqCoreName\">C1</Field><Field Name=\"Port\" Units=\"udp\">9</Field><Field Name=\"Serial Number\">S7</Field></Group>" +
             "<Group Name=\"Ready-to-Work\"><Field Name=\"State\">1</Field><Field Name=\"Reason\">Idle</Field></Group>" +
             "<Group Name=\"IRI\"><Field Name=\"State\">1</Field><Field Name=\"Change Reason\">Boot</Field></Group>" +
             "<Group Name=\"Item\" Instance=\"Battery\"><Field Name=\"Type\">Li</Field></Group>" +
@@ -95,24 +96,31 @@ namespace SmartSystemXmlTool.Tests
         [Fact]
         public void UpdateWithMergesValuesFieldsGroupsAndAttributes()
         {
-            Parser p = new Parser(Doc);
-            p.UpdateWith(
+            string update =
                 "<DevInfo Action=\"Notify\"><Subsystem Name=\"SS_Client\">" +
                 "<Group Name=\"Ready-to-Work\"><Field Name=\"State\">4</Field><Field Name=\"Level\">80</Field><Field Name=\"Reason\" Source=\"user\">Idle</Field></Group>" +
-                "<Group Name=\"Identity\"><Field Name=\"Port\" Units=\"tcp\">9</Field></Group>" +
+                "<Group Name=\"Identity\"><Field Name=\"Port\" Units=\"tcp\">9</Field><Field Name=\"Note\"></Field></Group>" +
                 "<Group Name=\"Extra\"><Field Name=\"A\">x</Field></Group>" +
-                "</Subsystem></DevInfo>");
+                "</Subsystem><Subsystem Name=\"SS_Other\"><Group Name=\"Ready-to-Work\"><Field Name=\"State\">2</Field></Group></Subsystem></DevInfo>";
+            Parser p = new Parser(Doc);
+            p.UpdateWith(update);
 
             Assert.Equal("4", p.find(RtwState));
             Assert.Equal("80", p.find("//Group[@Name='Ready-to-Work']/Field[@Name='Level']"));
             Assert.Equal("x", p.find("//Subsystem[@Name='SS_Client']/Group[@Name='Extra']/Field[@Name='A']"));
             Assert.Equal("tcp", p.find("//Field[@Name='Port']/@Units"));
             Assert.Equal("user", p.find("//Field[@Name='Reason']/@Source"));
+            Assert.Equal("", p.find("//Field[@Name='Note']"));
             Assert.Contains("<State>Busy</State>", p.GetSimpleTransform());
 
             // An update without the SS_Client subsystem leaves the document as it is.
             p.UpdateWith("<DevInfo><Subsystem Name=\"SS_Other\"><Group Name=\"Ready-to-Work\"><Field Name=\"State\">2</Field></Group></Subsystem></DevInfo>");
             Assert.Equal("4", p.find(RtwState));
+
+            // A new group has nowhere to go when the document holds no SS_Client subsystem.
+            Parser other = new Parser(Doc.Replace("SS_Client", "SS_CLIENT"));
+            Assert.True(Task.Run(() => other.UpdateWith(update)).Wait(10000));
+            Assert.Equal("4", other.find(RtwState));
         }
 
         [Fact]
@@ -134,7 +142,8 @@ namespace SmartSystemXmlTool.Tests
         [Fact]
         public void SimpleXmlNamesElementsAfterTheirNames()
         {
-            XmlDocument simple = Reparse(new Parser(Doc).GetSimpleXml());
+            XmlDocument simple = Reparse(new Parser(Doc.Replace("</DevInfo>", "<Subsystem Name=\"SS_Other\"><Field Name=\"X\">1</Field></Subsystem></DevInfo>")).GetSimpleXml());
+            Assert.Null(simple.SelectSingleNode("/DeviceInfo/SS_Other"));
             Assert.Equal("1", simple.SelectSingleNode("/DeviceInfo/SS_Client/Ready-to-Work/State").InnerText);
             Assert.Equal("Boot", simple.SelectSingleNode("/DeviceInfo/SS_Client/IRI/Change_Reason").InnerText);
             Assert.Equal("S7", simple.SelectSingleNode("/DeviceInfo/SS_Client/Identity/Serial_Number").InnerText);
@@ -164,6 +173,8 @@ namespace SmartSystemXmlTool.Tests
             Parser p = new Parser(Doc);
             Assert.Equal(Parser.StatusValue.Success, p.expandOverRawXml("run %Field[@Name='Port']% 100%% [%Missing%]"));
             Assert.Equal("run 9 100% []", p.GetExpandedString());
+            p.expandOverRawXml("at %Field[@Name='Port']% 50% off");
+            Assert.Equal("at 9 50% off", p.GetExpandedString());
 
             Assert.Equal(Parser.StatusValue.Success, p.expandOverSimpleXml("id %Serial_Number% on %Radio%"));
             Assert.Equal("id S7 on A", p.GetExpandedString());
@@ -180,6 +191,8 @@ namespace SmartSystemXmlTool.Tests
             Assert.Equal("go  then h end", expander.GetExpandedString());
             Assert.Equal(Parser.StatusValue.Failure, expander.expand("go %Missing% end"));
             Assert.Equal("go  end", expander.GetExpandedString());
+            expander.expand("connect %Host% 50% off");
+            Assert.Equal("connect h 50% off", expander.GetExpandedString());
         }
     }
 }
