@@ -241,7 +241,7 @@ namespace SmartSystemXmlTool
         /// </summary>
         public string iriStateStringFor(int number)
         {
-            return rtwStateStringFor(number.ToString());
+            return iriStateStringFor(number.ToString());
         }
 
         public string iriStateStringFor(string number)
