@@ -352,7 +352,7 @@ namespace SmartSystemXmlTool
                 if (reader.IsStartElement() && !(reader.IsEmptyElement))
                 {
                     // Start handling it all
-                    lastEntityType = reader.Name.ToString();
+                    lastEntityType = reader.Name;
                     #region Found a node to fiddle with
                     // If the node has attributes, find them and save them off
                     if (reader.HasAttributes)
@@ -366,9 +366,9 @@ namespace SmartSystemXmlTool
                         while (reader.MoveToNextAttribute())
                         {
                             if (reader.Name == "Name")
-                                sName = reader.Value.ToString();
+                                sName = reader.Value;
                             if (reader.Name == "Instance")
-                                sInstance = reader.Value.ToString();
+                                sInstance = reader.Value;
                             attnames.Add(reader.Name);
                             attvals.Add(reader.Value);
                         }
@@ -418,7 +418,7 @@ namespace SmartSystemXmlTool
                                 XmlAttribute attTemp = t_node.Attributes[(string)attnames[i]];
                                 if (attTemp != null)
                                 {
-                                    temp = attTemp.Value.ToString();
+                                    temp = attTemp.Value;
                                     if (temp != (string)attvals[i])
                                     {
                                         #region We need to alter an existing attribute
@@ -444,7 +444,7 @@ namespace SmartSystemXmlTool
                                         string sBody = "An attribute of a property changed on : " + sCoreName + ":" + sQueueName + "\n\n" +
                                                  "The value of the attribute " + attnames[i] + " of the property:\n" +
                                                  "----------------------------------------\n" + sMsg +
-                                                 "----------------------------------------\n" + "...was set to " + temp + " and is now set to " + ((string)attvals[i]) + "\n";
+                                                 "----------------------------------------\n" + "...was set to " + temp + " and is now set to " + attvals[i] + "\n";
 
                                         SendEmail(sSubject, sBody, 0, sQueueName, sCoreName);
 
@@ -474,7 +474,7 @@ namespace SmartSystemXmlTool
 
                                     string sSubject = "Intermec SmartSystems property attribute addition on:" + sCoreName + ":" + sQueueName;
                                     string sBody = "An attribute/value pair was added to a property on: " + sCoreName + ":" + sQueueName +
-                                                        "\n\nThe attribute " + attnames[i] + "=" + ((string)attvals[i]) + " was added to the property:\n"+
+                                                        "\n\nThe attribute " + attnames[i] + "=" + attvals[i] + " was added to the property:\n"+
                                                         "----------------------------------------------------\n" + sMsg +
                                                         "----------------------------------------------------\n";
 
@@ -541,8 +541,8 @@ namespace SmartSystemXmlTool
                     {
                         #region Found empty node, add it to target stack                    
                         // Need to complete the XPath to this node in the Target Tag Stack in case an element needs added to it later.
-                        targetTagStack.Add(reader.Name.ToString());
-                        localTagStack.Add(reader.Name.ToString());
+                        targetTagStack.Add(reader.Name);
+                        localTagStack.Add(reader.Name);
                         #endregion
                     }
                 }
@@ -747,7 +747,7 @@ namespace SmartSystemXmlTool
                 if (reader.IsStartElement())
                 {
                     String temp = String.Empty;
-                    sElementName = reader.Name.ToString();
+                    sElementName = reader.Name;
                     #region Found a node to fiddle with
                     // If the node has attributes, find them and save them off
                     if (reader.HasAttributes)
@@ -759,9 +759,9 @@ namespace SmartSystemXmlTool
                         while (reader.MoveToNextAttribute())
                         {
                             if (reader.Name == "Name")
-                                sName = reader.Value.ToString();
+                                sName = reader.Value;
                             if (reader.Name == "Instance")
-                                sInstance = reader.Value.ToString();
+                                sInstance = reader.Value;
                         }
                         // Construct an XML path to this tag based on it's name and Instance attributes
                         if (sName != String.Empty)
@@ -783,7 +783,7 @@ namespace SmartSystemXmlTool
                     {
                         #region Found empty node, add it to target stack                    
                         // Need to complete the XPath to this node in the Target Tag Stack in case an element needs added to it later.
-                        targetTagStack.Add(reader.Name.ToString());
+                        targetTagStack.Add(reader.Name);
                         #endregion
                     }
 
@@ -892,7 +892,7 @@ namespace SmartSystemXmlTool
                         {
                             if (reader.Name == "Name")
                             {
-                                localTagStack.Add(reader.Value.ToString());
+                                localTagStack.Add(reader.Value);
                                 tWrite = new StringBuilder(reader.Value);
                                 tWrite.Replace(' ', '_');
                                 xmlw.WriteStartElement(tWrite.ToString());
@@ -904,7 +904,7 @@ namespace SmartSystemXmlTool
                     else
                     {
 #region Handle reader node does not have attributes
-                        localTagStack.Add(reader.Name.ToString());
+                        localTagStack.Add(reader.Name);
                         xmlw.WriteStartElement(reader.Name);
 #endregion
                     }
