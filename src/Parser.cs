@@ -342,7 +342,6 @@ namespace SmartSystemXmlTool
             localTagStack.Add("Notify");
             localTagStack.Add("SS_Client");
 
-            done = false;
             // Read() runs before done is checked, so one more node is consumed after the SS_Client
             // subsystem's end tag. The reader is not reused after that.
             while (reader.Read() && !done)
@@ -741,7 +740,6 @@ namespace SmartSystemXmlTool
             StringReader toFix = new StringReader(sourceXml);
             XmlTextReader reader = new XmlTextReader(toFix);
             reader.XmlResolver = null;
-            done = false;
             while (reader.Read() && !done)
             {
                 if (reader.IsStartElement())
@@ -933,24 +931,12 @@ namespace SmartSystemXmlTool
                 }
                 else if (reader.Value != "")
                 {
-                    // Value is not empty, Check to see if we have a source XML
-                    StringBuilder temp = new StringBuilder(string.Empty);
-                    // Add all steps before the last step
-                    for (int i = 2; i < localTagStack.Count - 1; i++)
-                    {
-                        temp.Append(localTagStack[i] + ".");
-                    }
-                    // And finally, the last step in our XPath
-                    temp.Append(localTagStack[localTagStack.Count - 1]);
-                    string finalStep = (string)localTagStack[localTagStack.Count - 1];
-
                     xmlw.WriteString(reader.Value);
                 }
             }
             xmlw.Flush();
             xmlw.Close();
-            string output = swo.ToString();
-            return output;
+            return swo.ToString();
         }
 
         /// <summary>
@@ -1094,9 +1080,7 @@ namespace SmartSystemXmlTool
             Extractor.Transform(xin, xout);
             xout.Flush();
             xout.Close();
-            string output = sbo.ToString();
-
-            return output;
+            return sbo.ToString();
         }
 
         /// <summary>
@@ -1114,7 +1098,7 @@ namespace SmartSystemXmlTool
             try
             {
                 newdoc.Save(xw);
-                return StatusValue.Success; ;
+                return StatusValue.Success;
             }
             catch (Exception ex)
             {
@@ -1140,7 +1124,7 @@ namespace SmartSystemXmlTool
             try
             {
                 doc.Save(xw);
-                return StatusValue.Success; ;
+                return StatusValue.Success;
             }
             catch (Exception ex)
             {
