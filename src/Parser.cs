@@ -120,8 +120,8 @@ namespace SmartSystemXmlTool
         public string GetXmlString()
         {
             StringBuilder sb = new StringBuilder();
-            StringWriter sr = new StringWriter(sb);
-            XmlTextWriter writer = new XmlTextWriter(sr);
+            StringWriter sw = new StringWriter(sb);
+            XmlTextWriter writer = new XmlTextWriter(sw);
             writer.Formatting = Formatting.Indented;
             doc.WriteTo(writer);
             return sb.ToString();
